@@ -4,12 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 
-using Altium.DesignSystem;
-using Altium.DesignSystem.Preferences;
-using Altium.DesignSystem.Services;
-using CADFramework.CoreInterface;
-using Designer.Class;
-
 namespace WelneZo
 {
     static class BOMReportCommnad

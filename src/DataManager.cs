@@ -3,11 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.ComponentModel;
-using Altium.Desktop.SDK;
-using DXP = Altium.Desktop.SDK.DXP;
-using EDP = Altium.Desktop.SDK.EDP;
-using Altium.Designer.SDK;
-using SCH = Altium.Desktop.SDK.SCH;
 using Aras.IOM;
 using WelneZo.PLM_Structure;
 
@@ -43,8 +38,8 @@ namespace WelneZo
 
         public static EDP.IProject GetCurProject()
         {
-            DXP.IDXPWorkSpace workspace = Altium.Desktop.SDK.DXP.GlobalVars.DXPWorkSpace;
-            EDP.IProject altProject = Altium.Desktop.SDK.DXP.IDXPWorkSpaceHelper.DM_FocusedProject(workspace) as EDP.IProject;
+            DXP.IDXPWorkSpace workspace = DXP.GlobalVars.DXPWorkSpace;
+            EDP.IProject altProject = DXP.IDXPWorkSpaceHelper.DM_FocusedProject(workspace) as EDP.IProject;
             
             return altProject;
         }
@@ -296,8 +291,8 @@ namespace WelneZo
             EDP.IProject altProject = releaseDataProject;
             if (releaseDataProject == null)
             {
-                DXP.IDXPWorkSpace workspace = Altium.Desktop.SDK.DXP.GlobalVars.DXPWorkSpace;
-                altProject = Altium.Desktop.SDK.DXP.IDXPWorkSpaceHelper.DM_FocusedProject(workspace) as EDP.IProject;
+                DXP.IDXPWorkSpace workspace = DXP.GlobalVars.DXPWorkSpace;
+                altProject = DXP.IDXPWorkSpaceHelper.DM_FocusedProject(workspace) as EDP.IProject;
             }
 
             
@@ -331,8 +326,8 @@ namespace WelneZo
             EDP.IProject altProject = releaseDataProject;
             if (releaseDataProject == null)
             {
-                DXP.IDXPWorkSpace workspace = Altium.Desktop.SDK.DXP.GlobalVars.DXPWorkSpace;
-                altProject = Altium.Desktop.SDK.DXP.IDXPWorkSpaceHelper.DM_FocusedProject(workspace) as EDP.IProject;
+                DXP.IDXPWorkSpace workspace = DXP.GlobalVars.DXPWorkSpace;
+                altProject = DXP.IDXPWorkSpaceHelper.DM_FocusedProject(workspace) as EDP.IProject;
             }
 
             int len = altProject.DM_ProjectVariantCount();
