@@ -915,7 +915,7 @@ namespace WelneZo
 
             if (Utils.IsErrorItem(result))
             {
-                string msg = Utils.GetString("PMLRegistraionFailed");
+                string msg = Utils.GetString("PLMRegistraionFailed");
                 throw new Exception(msg);
             }
             // Passing "" makes the lookup use the record's PLMConfigId first.

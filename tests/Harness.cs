@@ -100,12 +100,12 @@ namespace WelneZo.Tests
     /// <summary>
     /// Answers the modal forms and message boxes the plug-in shows, from a Windows Forms timer that
     /// ticks in their modal loop. Forms are answered in the order the test queued; message boxes are
-    /// recorded and answered with Answers' next result, or OK.
+    /// recorded and answered by MessageAnswer, OK unless the test says otherwise.
     /// </summary>
     class Dialogs : IDisposable
     {
         public readonly List<string> Messages = new List<string>();
-        public readonly Queue<DialogResult> MessageAnswers = new Queue<DialogResult>();
+        public Func<string, DialogResult> MessageAnswer = text => DialogResult.OK;
         private readonly Queue<Action<Form>> forms = new Queue<Action<Form>>();
         private readonly HashSet<Form> seen = new HashSet<Form>();
         private readonly Timer timer = new Timer() { Interval = 50 };
@@ -144,7 +144,7 @@ namespace WelneZo.Tests
             if (text != null)
             {
                 Messages.Add((string)text.GetValue(form));
-                form.DialogResult = MessageAnswers.Count > 0 ? MessageAnswers.Dequeue() : DialogResult.OK;
+                form.DialogResult = MessageAnswer(Messages.Last());
                 return;
             }
             if (forms.Count == 0)

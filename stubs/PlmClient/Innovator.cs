@@ -66,41 +66,45 @@ namespace Aras.IOM
 
         public string[] GetDatabases()
         {
-            using (WebClient client = new WebClient())
-            {
-                XmlDocument list = new XmlDocument();
-                list.LoadXml(client.DownloadString(url + "/Server/DBList.aspx"));
-                return list.SelectNodes("//DB").OfType<XmlElement>().Select(e => e.GetAttribute("id")).ToArray();
-            }
+            XmlDocument list = Send(url + "/Server/DBList.aspx", "GET", null);
+            return list.SelectNodes("//DB").OfType<XmlElement>().Select(e => e.GetAttribute("id")).ToArray();
         }
 
         internal XmlDocument Call(string action, string body)
         {
-            using (WebClient client = Client(action))
-            {
-                XmlDocument response = new XmlDocument();
-                response.LoadXml(client.UploadString(url + "/Server/InnovatorServer.aspx", body));
-                return response;
-            }
+            return Send(url + "/Server/InnovatorServer.aspx", action, Encoding.UTF8.GetBytes(body));
         }
 
         internal void Upload(string fileId, string fileName, string path)
         {
-            using (WebClient client = Client("UploadFile"))
-            {
-                client.UploadData(url + "/vault/" + Uri.EscapeDataString(fileId) + "/" + Uri.EscapeDataString(fileName), System.IO.File.ReadAllBytes(path));
-            }
+            Send(url + "/vault/" + Uri.EscapeDataString(fileId) + "/" + Uri.EscapeDataString(fileName), "UploadFile", System.IO.File.ReadAllBytes(path));
         }
 
-        private WebClient Client(string action)
+        /// <summary>
+        /// One request on a connection of its own, with the credentials in its headers.
+        /// </summary>
+        private XmlDocument Send(string address, string action, byte[] body)
         {
-            WebClient client = new WebClient();
-            client.Encoding = Encoding.UTF8;
-            client.Headers["SOAPACTION"] = action;
-            client.Headers["AUTHUSER"] = Uri.EscapeDataString(userName ?? "");
-            client.Headers["AUTHPASSWORD"] = passwordHash;
-            client.Headers["DATABASE"] = Uri.EscapeDataString(database ?? "");
-            return client;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
+            request.Proxy = null;
+            request.KeepAlive = false;
+            request.Method = (body == null) ? "GET" : "POST";
+            request.Headers["SOAPACTION"] = action;
+            request.Headers["AUTHUSER"] = Uri.EscapeDataString(userName ?? "");
+            request.Headers["AUTHPASSWORD"] = passwordHash;
+            request.Headers["DATABASE"] = Uri.EscapeDataString(database ?? "");
+            if (body != null)
+            {
+                request.ContentLength = body.Length;
+                using (System.IO.Stream stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
+            }
+            XmlDocument response = new XmlDocument();
+            using (WebResponse reply = request.GetResponse())
+            using (System.IO.Stream stream = reply.GetResponseStream())
+            {
+                response.Load(stream);
+            }
+            return response;
         }
     }
 
