@@ -96,13 +96,11 @@ namespace WelneZo
         {
             var server = Utils.GetSchServer();
             int len = project.AltProject.DM_ProjectVariantCount();
-            // Assembly index vIdx is set to variant index vIdx. GetAssemlies puts the default
-            // assembly at 0 and the variants after it, so with variants the last variant's
-            // assembly is never filled, and the first variant's components go into the default
-            // assembly.
+            // GetAssemlies puts the default assembly at 0 and the variants after it, so variant
+            // vIdx fills assembly vIdx + 1.
             for (int vIdx = 0; vIdx < len; vIdx++)
             {
-                AssemblyPart asmPart = project.AssemblyCADDocList[vIdx].AssemblyPart;
+                AssemblyPart asmPart = project.AssemblyCADDocList[vIdx + 1].AssemblyPart;
                 
                 int docCount = project.AltProject.DM_LogicalDocumentCount();
                 for (int j = 0; j < docCount; j++)

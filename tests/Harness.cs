@@ -153,7 +153,15 @@ namespace WelneZo.Tests
                 form.DialogResult = DialogResult.Cancel;
                 return;
             }
-            forms.Dequeue()(form);
+            try
+            {
+                forms.Dequeue()(form);
+            }
+            catch (Exception e)
+            {
+                Messages.Add("answer failed: " + e.Message);
+                form.DialogResult = DialogResult.Cancel;
+            }
         }
 
         public void Dispose()

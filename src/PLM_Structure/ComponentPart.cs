@@ -108,10 +108,9 @@ namespace WelneZo.PLM_Structure
                         value = ECAD_Footprint;
                         break;
                     case "Layer":
-                        // The "Layer" name returns the footprint, not ECAD_Layer.
-                        value = ECAD_Footprint;
+                        value = ECAD_Layer;
                         break;
-                    case "Roataion":
+                    case "Rotation":
                         value = ECAD_Rotation.ToString();
                         break;
                     case "Mirror":
