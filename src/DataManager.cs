@@ -396,7 +396,7 @@ namespace WelneZo
                             // Every BOM Instance in the response is checked, including those under
                             // other parts. One instance whose checked properties all match is
                             // enough to set the flag.
-                            Item plmBOMInstances = rslt.getItemsByXPath("//Item[type='BOM Instance']");
+                            Item plmBOMInstances = rslt.getItemsByXPath("//Item[@type='BOM Instance']");
                             // This stays true when there are no instances at all. Each instance
                             // first clears it, and it is set again only when that instance
                             // matches.

@@ -365,9 +365,9 @@ namespace WelneZo
                         if (instItem.getItemCount() == 1)
                         {
                             string plmBomProperty = "";
-							Utils.PutSubParam(plmBomProperty, "type", "Part");
-							Utils.PutSubParam(plmBomProperty, "variant", assemblyCADDoc.ECAD_RelVariant);
-							Utils.PutSubParam(plmBomProperty, "id", componentPart.PLMConfigId);
+							plmBomProperty = Utils.PutSubParam(plmBomProperty, "type", "Part");
+							plmBomProperty = Utils.PutSubParam(plmBomProperty, "variant", assemblyCADDoc.ECAD_RelVariant);
+							plmBomProperty = Utils.PutSubParam(plmBomProperty, "id", componentPart.PLMConfigId);
 							componentPart.ECAD_PLM_BOM = plmBomProperty;
                             componentPart.UnassignedToPLM = false;
                         }
@@ -685,6 +685,7 @@ namespace WelneZo
         {
             factory = new IomFactory();
             checkin = factory.CreateCheckinManager(item);
+            AddHandlersOnCheckinEvents();
             ConflictDetectionRuleFactory conflictFactory = checkin.GetConflictDetectionRuleFactory();
             System.Collections.ArrayList conflictList = new System.Collections.ArrayList();
             conflictList.Add(conflictFactory.ItemNotLocked);

@@ -94,6 +94,7 @@ namespace WelneZo.Tests
             Dialogs.Dispose();
             Server.Stop();
             GlobalVars.Client = null;
+            Directory.Delete(Folder, true);
         }
     }
 

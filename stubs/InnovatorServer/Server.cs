@@ -70,8 +70,7 @@ namespace InnovatorServer
         private void Handle(HttpListenerContext context)
         {
             string path = context.Request.Url.AbsolutePath;
-            string body;
-            using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = path.Contains("/vault/") ? "" : reader.ReadToEnd();
+            string body = path.Contains("/vault/") ? "" : new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
             string reply;
             if (path.EndsWith("/Server/DBList.aspx"))
             {
