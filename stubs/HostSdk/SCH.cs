@@ -9,7 +9,7 @@ using System.Xml;
 namespace SCH
 {
     public enum TObjectId { Component, eParameter, eImplementation }
-    public enum TIterationDepth { eIterateFirstLevel, eIterateAllLevels }
+    public enum TIterationDepth { eIterateFirstLevel }
     public enum TRotationBy90 { eRotate0, eRotate90, eRotate180, eRotate270 }
 
     public class TObjectSet : HashSet<TObjectId>

@@ -11,7 +11,7 @@ using Aras.IOME.ConflictDetection;
 
 namespace Aras.IOME
 {
-    public enum CheckinOptions { None = 0, Version = 4 }
+    public enum CheckinOptions { Version = 4 }
 
     public class CheckinCompletedEventArgs : AsyncCompletedEventArgs
     {

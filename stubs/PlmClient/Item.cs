@@ -81,7 +81,7 @@ namespace Aras.IOM
         public void setAction(string action) { setAttribute("action", action); }
         public bool isNew() { return getAttribute("isNew", "") == "1"; }
 
-        public string getAttribute(string name, string defaultValue = null)
+        private string getAttribute(string name, string defaultValue = null)
         {
             return node != null && node.HasAttribute(name) ? node.GetAttribute(name) : defaultValue;
         }
