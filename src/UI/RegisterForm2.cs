@@ -48,8 +48,12 @@ namespace WelneZo.UI
 
         private static Label Node(PLMItem item)
         {
-            string text = item.PLMIsNew ? "new: " + item.PLMItemNumber : item.PLMItemNumber + " (" + item.PLMState + ")";
-            return new Label() { Text = text };
+            return new Label() { Text = NodeText(item) };
+        }
+
+        private static string NodeText(PLMItem item)
+        {
+            return item.PLMIsNew ? "new: " + item.PLMItemNumber : item.PLMItemNumber + " (" + item.PLMState + ")";
         }
 
         private void AddDocument(string label, string name, ECADDocument document, List<string> configs)
@@ -58,7 +62,7 @@ namespace WelneZo.UI
             box.Items.AddRange(configs.ToArray());
             box.SelectedIndex = System.Math.Max(0, configs.IndexOf(document.ECAD_RelConfig));
             configBoxes.Add(document, box);
-            FormLayout.AddRow(this, label + " " + ((Node(document).Text)), box);
+            FormLayout.AddRow(this, label + " " + NodeText(document), box);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
