@@ -5,15 +5,17 @@ using System.Xml;
 namespace WelneZo
 {
     /// <summary>
-    /// The login settings (server URL, database and user name), kept in the user's application data
-    /// folder. They are read on first use, so an unreadable file throws from the getters, not from the
-    /// constructor.
+    /// The login settings (server URL, database and user name) and the vault's user name and
+    /// password, kept in the user's application data folder. They are read on first use, so an
+    /// unreadable file throws from the getters, not from the constructor.
     /// </summary>
     class Configuration
     {
         private string innovatorURL = "";
         private string innovatorDatabaseName = "";
         private string innovatorUserName = "";
+        private string vaultUserName = "";
+        private string vaultPassword = "";
         private bool loaded = false;
 
         private static string FilePath
@@ -43,6 +45,16 @@ namespace WelneZo
             set { EnsureLoaded(); innovatorUserName = value; }
         }
 
+        public string VaultUserName
+        {
+            get { EnsureLoaded(); return vaultUserName; }
+        }
+
+        public string VaultPassword
+        {
+            get { EnsureLoaded(); return vaultPassword; }
+        }
+
         private void EnsureLoaded()
         {
             if (!loaded)
@@ -66,6 +78,8 @@ namespace WelneZo
             innovatorURL = Read(doc, "InnovatorURL");
             innovatorDatabaseName = Read(doc, "InnovatorDatabaseName");
             innovatorUserName = Read(doc, "InnovatorUserName");
+            vaultUserName = Read(doc, "VaultUserName");
+            vaultPassword = Read(doc, "VaultPassword");
         }
 
         private static string Read(XmlDocument doc, string name)
@@ -82,6 +96,8 @@ namespace WelneZo
             root.AppendChild(doc.CreateElement("InnovatorURL")).InnerText = InnovatorURL;
             root.AppendChild(doc.CreateElement("InnovatorDatabaseName")).InnerText = InnovatorDatabaseName;
             root.AppendChild(doc.CreateElement("InnovatorUserName")).InnerText = InnovatorUserName;
+            root.AppendChild(doc.CreateElement("VaultUserName")).InnerText = VaultUserName;
+            root.AppendChild(doc.CreateElement("VaultPassword")).InnerText = VaultPassword;
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             doc.Save(FilePath);
         }

@@ -219,9 +219,9 @@ namespace WelneZo
                 {
                     foreach (var part in parts)
                     {
-                        // The XPath is built with the raw part number. A number that contains an
-                        // apostrophe produces an invalid expression.
-                        PLMItem plmItemPart = Utils.GetPLMItemFromResponse(rslt, string.Format("//Item[item_number='{0}']", part.ECAD_RelPartNumber));
+                        // The part number is quoted by XPathLiteral, so one with an apostrophe
+                        // still gives a valid expression.
+                        PLMItem plmItemPart = Utils.GetPLMItemFromResponse(rslt, string.Format("//Item[item_number={0}]", XPathLiteral(part.ECAD_RelPartNumber)));
                         if (plmItemPart == null)
                         {
                             // Any component whose part is not on the server gets a new Part, Part
@@ -342,9 +342,9 @@ namespace WelneZo
 
         /// <summary>
         /// Sets three flags for each assembly and component: whether each component's part is
-        /// linked to the assembly's BOM, whether some BOM Instance matches its checked properties,
-        /// and whether the component count equals the count of BOM lines on the server. ExistInPLM
-        /// must be set first by CheckBOMComponentsInPLM.
+        /// linked to the assembly's BOM, whether some BOM Instance of that link matches its checked
+        /// properties, and whether the component count equals the count of BOM Instances on the
+        /// server. ExistInPLM must be set first by CheckBOMComponentsInPLM.
         /// </summary>
         public static void CheckBOMStructrue(ProjectCADDoc project)
         {
@@ -370,9 +370,9 @@ namespace WelneZo
                 AssemblyPart asmPart = asmDoc.AssemblyPart;
 
                 int numOfCADComps = 0;
-                // This counts BOM links, not physical instances. Ten components that share one
-                // part number give 10 CAD components but only 1 link, so the counts differ.
-                int numOfPLMComps = rslt.getItemsByXPath(string.Format("//Item[source_id//Item//item_number='{0}']", asmPart.PLMItemNumber)).getItemCount();
+                // This counts the BOM Instances under the assembly's BOM links, so ten components
+                // that share one part number give 10 on both sides.
+                int numOfPLMComps = rslt.getItemsByXPath(string.Format("//Item[source_id//Item//item_number='{0}']//Item[@type='BOM Instance']", asmPart.PLMItemNumber)).getItemCount();
                 
                 foreach (List<ComponentPart> parts in asmPart.ComponentPartDic.Values)
                 {
@@ -387,16 +387,16 @@ namespace WelneZo
                         }
                         else
                         {
-                            Item plmBOM = rslt.getItemsByXPath(string.Format(@"//Item[source_id//Item//item_number='{0}' and related_id//Item//item_number='{1}' ]", asmPart.PLMItemNumber, part.ECAD_RelPartNumber));
+                            Item plmBOM = rslt.getItemsByXPath(string.Format(@"//Item[source_id//Item//item_number='{0}' and related_id//Item//item_number={1} ]", asmPart.PLMItemNumber, XPathLiteral(part.ECAD_RelPartNumber)));
                             if (plmBOM.getItemCount() > 0)
                                 part.ConnectedToPLMAsm = true;
                             else
                                 part.ConnectedToPLMAsm = false;
 
-                            // Every BOM Instance in the response is checked, including those under
-                            // other parts. One instance whose checked properties all match is
-                            // enough to set the flag.
-                            Item plmBOMInstances = rslt.getItemsByXPath("//Item[@type='BOM Instance']");
+                            // Only the BOM Instances under this part's BOM link in this assembly are
+                            // checked. One instance whose checked properties all match is enough to
+                            // set the flag.
+                            Item plmBOMInstances = rslt.getItemsByXPath(string.Format(@"//Item[source_id//Item//item_number='{0}' and related_id//Item//item_number={1} ]//Item[@type='BOM Instance']", asmPart.PLMItemNumber, XPathLiteral(part.ECAD_RelPartNumber)));
                             // This stays true when there are no instances at all. Each instance
                             // first clears it, and it is set again only when that instance
                             // matches.
@@ -457,7 +457,7 @@ namespace WelneZo
                 {
                     foreach (var part in parts)
                     {
-                        Item partItem = rslt.getItemsByXPath(string.Format("//Item[item_number='{0}']", part.ECAD_RelPartNumber));
+                        Item partItem = rslt.getItemsByXPath(string.Format("//Item[item_number={0}]", XPathLiteral(part.ECAD_RelPartNumber)));
                         if (partItem.getItemCount() > 0)
                         {
                             part.ExistInPLM = true;
@@ -840,8 +840,8 @@ namespace WelneZo
 
                 fileProp.name = activeItem.getProperty("name","");
                 fileProp.label = activeItem.getProperty("label", "");
-                // This throws when sort_order is empty or not numeric.
-                fileProp.sortOrder = int.Parse(activeItem.getProperty("sort_order", ""));
+                // An empty or non-numeric sort_order counts as 0.
+                int.TryParse(activeItem.getProperty("sort_order", ""), out fileProp.sortOrder);
 
                 if (fileProp.name != "")
                 {
@@ -895,7 +895,8 @@ namespace WelneZo
         /// <summary>
         /// Flattens the item type's class structure into "group/class/subclass" paths. Only nodes
         /// at the third level give entries, so a path with two levels adds nothing. Each node must
-        /// have a name attribute, or the lookup throws.
+        /// have a name attribute, or the lookup throws. An item type without a class structure
+        /// gives an empty list.
         /// </summary>
         public static List<string> GetClassifications(string itemType)
         {
@@ -912,7 +913,8 @@ namespace WelneZo
 
             Item activeItem = existItems.getItemByIndex(0);
             string xml = activeItem.getProperty("class_structure");
-
+            if (string.IsNullOrEmpty(xml))
+                return ret;
             
             var xmlDoc = new System.Xml.XmlDocument();
             xmlDoc.LoadXml(xml);
@@ -958,7 +960,8 @@ namespace WelneZo
 
         /// <summary>
         /// Turns the difference between each node's wanted and current lock state into lock and
-        /// unlock actions. All of them are sent in one AML request, and its result is not checked.
+        /// unlock actions. All of them are sent in one AML request; a refused one throws with the
+        /// server's message.
         /// </summary>
         public static void LockCADPartItems(ProjectCADDoc project)
         {
@@ -1046,7 +1049,7 @@ namespace WelneZo
 
             aml += "</AML>";
 
-            Utils.InnovatorInst.applyAML(aml);
+            Utils.IsErrorItem(Utils.InnovatorInst.applyAML(aml), true);
 
         }
 
@@ -1060,6 +1063,19 @@ namespace WelneZo
                 return null;
 
             return System.Security.SecurityElement.Escape(value);
+        }
+
+        /// <summary>
+        /// Quotes a value for an XPath expression: O'Ring becomes "O'Ring", and a value holding both
+        /// kinds of quote becomes a concat() of its pieces.
+        /// </summary>
+        private static string XPathLiteral(string value)
+        {
+            if (!value.Contains("'"))
+                return "'" + value + "'";
+            if (!value.Contains("\""))
+                return "\"" + value + "\"";
+            return "concat('" + value.Replace("'", "',\"'\",'") + "')";
         }
 
         /// <summary>

@@ -126,7 +126,8 @@ namespace WelneZo
     }
 
     /// <summary>
-    /// The settings are keyed by PLM part property name, one entry per property.
+    /// The settings are keyed by PLM part property name, one entry per property: the row
+    /// configured first for a property, whichever ECAD tool it names.
     /// </summary>
     internal class PLMPartMetadataSettings
     {
@@ -187,11 +188,15 @@ namespace WelneZo
                 entry.ECADComponentProperty = item.getProperty("ac_ecad_component_property", "");
                 entry.BOMCheck = item.getProperty("ac_bom_check", "") == "1";
                 
-                // Add throws on a repeated property name, leaving the dictionary partly filled.
-                instance.settings.Add(
-                    entry.PLMPartProperty,
-                    entry
-                );
+                // A repeated property name, such as one configured for a second ECAD tool, is
+                // skipped.
+                if (!instance.settings.ContainsKey(entry.PLMPartProperty))
+                {
+                    instance.settings.Add(
+                        entry.PLMPartProperty,
+                        entry
+                    );
+                }
             }
 
             return instance;
@@ -298,9 +303,8 @@ namespace WelneZo
         private System.Collections.Generic.Dictionary<string, string> extensionToClassification = new System.Collections.Generic.Dictionary<string, string>();
         
         public string GetClassification(string extension) {
-            // Matching ignores dots and case, so ".PcbDoc" and "pcbdoc" give the same key. Only
-            // the stored keys are lowercased; their dots are kept, so a key saved as ".pcbdoc"
-            // never matches.
+            // Matching ignores dots and case, so ".PcbDoc" and "pcbdoc" give the same key, as the
+            // stored keys are kept without dots and lowercased too.
             extension = extension.Replace(".", "").ToLower();
             
             string result = "";
@@ -362,9 +366,13 @@ namespace WelneZo
                 string extension = item.getProperty("ac_extension", "");
                 string classification = item.getProperty("ac_classification", "");
                 
-                // A repeated extension, after lowercasing, makes Add throw. The instance is
-                // already stored, so it stays cached with only part of the map filled.
-                instance.extensionToClassification.Add(extension.ToLower(), classification);
+                // A repeated extension, after dropping dots and lowercasing, is skipped, so the
+                // first classification configured for it wins.
+                string key = extension.Replace(".", "").ToLower();
+                if (!instance.extensionToClassification.ContainsKey(key))
+                {
+                    instance.extensionToClassification.Add(key, classification);
+                }
             }
 
             return instance;

@@ -167,8 +167,7 @@ namespace WelneZo
         
         /// <summary>
         /// The license id is cleared even when not connected, so the next IsLicenseValid consumes a
-        /// new one. Logout goes through a new connection built from the saved settings with an
-        /// empty password.
+        /// new one. Logout goes through the connection of the current session.
         /// </summary>
         public static void DisconnectFromInnovator()
         {
@@ -179,25 +178,11 @@ namespace WelneZo
                 return;
             }
 
-            string url = "";
-            string database = "";
-            string userName = "";
-            Configuration config = new Configuration();
-            try
-            {
-                url = config.InnovatorURL;
-                database = config.InnovatorDatabaseName;
-                userName = config.InnovatorUserName;
-            }
-            catch
-            {
-            }
-
             using (new Utils.WaitingCursor())
             {
                 try
                 {
-                    IServerConnection serverConnection = IomFactory.CreateHttpServerConnection(url, database, userName, "");
+                    IServerConnection serverConnection = innovatorInstance.getConnection();
                     HttpServerConnection httpServerConnection = (serverConnection as HttpServerConnection);
                     httpServerConnection.Logout();
                 }
@@ -563,7 +548,8 @@ namespace WelneZo
         }
 
         /// <summary>
-        /// On failure a message is shown and the previous session id is kept.
+        /// Logs in with the vault user name and password of the saved settings. On failure a
+        /// message is shown and the previous session id is kept.
         /// </summary>
         public static void ConnectToAltiumVault()
         {
@@ -571,7 +557,7 @@ namespace WelneZo
             {
                 Altium.Sdk.DxpAppServer.IDSClient client;
                 client = new Altium.Sdk.DxpAppServer.IDSClient(vaultUrl);
-                Altium.Sdk.DxpAppServer.IDSLoginResult loginResult = client.Login("admin", "<vault-password>", false);
+                Altium.Sdk.DxpAppServer.IDSLoginResult loginResult = client.Login(Configuration.VaultUserName, Configuration.VaultPassword, false);
                 sessionID = loginResult.SessionId;
 
             }

@@ -41,6 +41,9 @@ namespace WelneZo.Tests
             using (Harness h = new Harness())
             {
                 RegisterWithBOMLine(h);
+                // x is configured for a second tool too; the row configured first is the one used.
+                h.Query("<AML><Item type=\"AC_Settings\" action=\"edit\" id=\"D1C2B3A4F5E60718293A4B5C6D7E8F90\"><Relationships><Item type=\"AC_PLMPartMetadataSettings\" action=\"add\">"
+                    + "<ac_plm_part_property>x</ac_plm_part_property><ac_ecad_tool>Other</ac_ecad_tool><ac_ecad_component_property>PosX</ac_ecad_component_property><ac_bom_check>1</ac_bom_check></Item></Relationships></Item></AML>");
                 List<BOMReport> reports = null;
                 int details = 0;
                 h.Dialogs.Answer<BOMForm>(form =>

@@ -34,6 +34,17 @@ namespace WelneZo.Tests
             return h.Plugin.Release(h.Host.FocusedProject, new DXP.ItemRevision(hrid), OutFolders(h));
         }
 
+        /// <summary>The checks a release makes before it submits, as SubmitCommand runs them.</summary>
+        private static ProjectCADDoc CheckedBOM(Harness h)
+        {
+            ProjectCADDoc project = DataManager.CreatePLMStructure(h.Host.FocusedProject);
+            DataManager.UpdateStatuses(project);
+            DataManager.CollectBOMComponents(project);
+            DataManager.CheckBOMComponentsInPLM(project);
+            DataManager.CheckBOMStructrue(project);
+            return project;
+        }
+
         private static Aras.IOM.Item Get(Harness h, string aml)
         {
             return h.Query("<AML>" + aml + "</AML>");
@@ -131,6 +142,38 @@ namespace WelneZo.Tests
                 h.Dialogs.Messages.Clear();
                 Assert.False(h.Plugin.Release(h.Host.FocusedProject, new DXP.ItemRevision("REL-1"), OutFolders(h)));
                 Assert.Equal(new[] { Utils.GetString("PLMVaultCantBeUpdated2") }, h.Dialogs.Messages);
+            }
+        }
+
+        [Fact]
+        public void EachComponentIsCheckedAgainstItsOwnAssemblysInstancesAndEveryInstanceCounts()
+        {
+            using (Harness h = new Harness())
+            {
+                RegistrationTests.Register(h);
+                Assert.True(Release(h, "REL-1"));
+                ProjectCADDoc project = CheckedBOM(h);
+                Assert.All(project.AssemblyCADDocList, a => Assert.True(a.AssemblyPart.HasSamePLMCompCount));
+
+                // C1 is moved in PLM in the Full assembly only.
+                Aras.IOM.Item c1 = Get(h, "<Item type=\"BOM Instance\" action=\"get\"><cad_comp_id>CMP-C1</cad_comp_id><source_id><Item type=\"Part BOM\" action=\"get\"><source_id>"
+                    + project.AssemblyCADDocList[2].AssemblyPart.PLMItemId + "</source_id></Item></source_id></Item>");
+                h.Query("<AML><Item type=\"BOM Instance\" action=\"edit\" id=\"" + c1.getID() + "\"><x>999</x></Item></AML>");
+                project = CheckedBOM(h);
+                Assert.Equal(new[] { true, false }, new[] { 1, 2 }.Select(i => project.AssemblyCADDocList[i].AssemblyPart.ComponentPartDic["CAP-100N"].Single().HasSamePLMProperties));
+            }
+        }
+
+        [Fact]
+        public void TheCADFilePropertiesComeInTheirOrderAndOneWithoutAnOrderCountsAsZero()
+        {
+            using (Harness h = new Harness())
+            {
+                h.Login();
+                string property = "<Item type=\"Property\" action=\"add\"><name>{0}</name><sort_order>{1}</sort_order><is_hidden>0</is_hidden><is_hidden2>0</is_hidden2></Item>";
+                h.Query("<AML><Item type=\"ItemType\" action=\"add\"><name>CADFiles</name><Relationships>"
+                    + string.Format(property, "classification", "20") + string.Format(property, "cad_pdm", "") + string.Format(property, "attached_file", "10") + "</Relationships></Item></AML>");
+                Assert.Equal(new[] { "cad_pdm", "attached_file", "classification" }, DataManager.GetCADFileProps().Select(p => p.name));
             }
         }
 

@@ -157,6 +157,7 @@ namespace WelneZo.PLM_Structure
                 }
                 param = ISch_IteratorHelper.NextSchObject(schIter);
             }
+            ISch_BasicContainerHelper.SchIterator_Destroy(schComponent, ref schIter);
             return dictParams;
         }
         public string ECAD_RefDes
@@ -317,7 +318,7 @@ namespace WelneZo.PLM_Structure
             set;
         }
         /// <summary>
-        /// Unlike GetAllParameters, this destroys its iterator once done.
+        /// Like GetAllParameters, this destroys its iterator once done.
         /// </summary>
         private IList<ISch_Implementation> GetAllImplementations(ISch_Component argSchComponent)
         {

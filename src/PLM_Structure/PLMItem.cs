@@ -20,7 +20,7 @@ namespace WelneZo.PLM_Structure
 
         public PLMItem(Item item)
         {
-            this.arasItem = item;
+            this.ArasItem = item;
         }
 
         public Item ArasItem

@@ -125,6 +125,8 @@ namespace Aras.IOM
             }
         }
 
+        public IServerConnection getConnection() { return Connection; }
+
         public string getUserID() { return Connection.UserId; }
 
         public string getNewID() { return Guid.NewGuid().ToString("N").ToUpperInvariant(); }
