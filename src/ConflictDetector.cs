@@ -47,7 +47,7 @@ namespace WelneZo
             // not mixed with an earlier one.
             log.Clear();
             // The wait below is bounded at 50 rounds of 10 ms, about half a second; a check-in
-            // that takes longer is left running and this method still returns.
+            // that takes longer is left running and this method returns false.
             checkin.CheckinAsync(4);
             for (int i = 0; i < 50; i++)
             {
@@ -55,9 +55,8 @@ namespace WelneZo
                 System.Threading.Thread.Sleep(10);
             }
 
-            // Returns true whether or not the check-in finished or failed; success is only
-            // reported later through the completed handler's message box.
-            return true;
+            // True only when the check-in completed without error within the wait.
+            return checkInFinished;
         }
 
         /// <summary>
@@ -121,6 +120,8 @@ namespace WelneZo
             }
             // Timestamps use the short time format, so entries within the same minute read alike.
             log.AppendLine(DateTime.Now.ToShortTimeString() + details);
+            // A failed or cancelled check-in shows the log with this handler's details line.
+            if (!checkInFinished) MessageBox.Show(log.ToString());
 
         }
         private static void CheckinProgressChangedHandler(object sender, Aras.IOME.CheckinProgressChangedEventArgs e)

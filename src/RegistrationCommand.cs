@@ -33,7 +33,7 @@ namespace WelneZo
                 // Repeats the whole registration until StartRegistrationProcess returns true. It
                 // returns false when the user answers No to the missing-parts prompt, so the
                 // process starts again from the project structure. Any other exception is shown
-                // and then retried as well.
+                // and ends the registration.
                 do
                 {
                     try
@@ -55,9 +55,10 @@ namespace WelneZo
                         {
                             errorMsg = Utils.GetString("PLMRegistraionFailed");
                         }
-                        // The message is shown and the loop runs again. Only success or a cancel
-                        // ends it.
+                        // The message is shown once; an error that repeats on every attempt must not
+                        // keep the loop running.
                         Utils.ShowMessage(errorMsg);
+                        return false;
                     }
                 } while (!isRegistered);
 
@@ -77,8 +78,8 @@ namespace WelneZo
                     errorMsg = Utils.GetString("PLMRegistraionFailed");
                 }
                 Utils.ShowMessage(errorMsg);
-                // Only errors raised before or outside the retry loop, such as a failed
-                // connection, reach this handler.
+                // Errors raised before the retry loop, such as a failed connection, reach this
+                // handler; those inside it are shown there.
                 return false;
             }
             // A cancel also ends here with true, but without the completion message.
@@ -288,8 +289,8 @@ namespace WelneZo
 
         private static void VerifyVariants(ProjectCADDoc project)
         {
-            // The return value is not used. Every variant name found in the parameters ends up in
-            // the message.
+            // Variant names are gathered from the parameters without duplicates. Those that are
+            // also variants of the project are removed below, and only unknown names are reported.
             DataManager.GetConfigsAndVariants(project.AltProject);
             HashSet<string> pVariants = new HashSet<string>();
             int count = project.AltProject.DM_ParameterCount();
@@ -303,6 +304,13 @@ namespace WelneZo
                 if (asm != "" && !pVariants.Contains(asm))
                 {
                     pVariants.Add(asm);
+                }
+            }
+            foreach (string variant in DataManager.GetVariants(project.AltProject))
+            {
+                if (pVariants.Contains(variant))
+                {
+                    pVariants.Remove(variant);
                 }
             }
 
@@ -481,6 +489,7 @@ namespace WelneZo
                 AddRelatedItem(project.ArasItem, project.PCBCADDoc.ArasItem, "CAD Structure");
             }
 
+            bool firstStep = true;
             foreach (AssemblyCADDoc assm in project.AssemblyCADDocList)
             {
                 //if some of true assembly is new we need to update broken assembly with his
@@ -497,16 +506,31 @@ namespace WelneZo
                     AddRelatedItem(part.ArasItem, part.SchematicPart.ArasItem, "Part BOM");
                     AddRelatedItem(part.ArasItem, part.BareBoardPart.ArasItem, "Part BOM");
                 }
+                // A new assembly part got its links to the sub-parts above. The sub-parts are
+                // shared by every assembly, so they are linked to their documents once.
                 if (part.SchematicPart.PLMIsNew)
                 {
-                    AddRelatedItem(part.ArasItem, part.SchematicPart.ArasItem, "Part BOM");
-                    AddRelatedItem(part.SchematicPart.ArasItem, project.SchematicCADDoc.ArasItem, "Part CAD");
+                    if (!part.PLMIsNew)
+                    {
+                        AddRelatedItem(part.ArasItem, part.SchematicPart.ArasItem, "Part BOM");
+                    }
+                    if (firstStep)
+                    {
+                        AddRelatedItem(part.SchematicPart.ArasItem, project.SchematicCADDoc.ArasItem, "Part CAD");
+                    }
                 }
                 if (part.BareBoardPart.PLMIsNew)
                 {
-                    AddRelatedItem(part.ArasItem, part.BareBoardPart.ArasItem, "Part BOM");
-                    AddRelatedItem(part.BareBoardPart.ArasItem, project.FabricationCADDoc.ArasItem, "Part CAD");
+                    if (!part.PLMIsNew)
+                    {
+                        AddRelatedItem(part.ArasItem, part.BareBoardPart.ArasItem, "Part BOM");
+                    }
+                    if (firstStep)
+                    {
+                        AddRelatedItem(part.BareBoardPart.ArasItem, project.FabricationCADDoc.ArasItem, "Part CAD");
+                    }
                 }
+                firstStep = false;
             }
 
             // Related items are referenced by id with a "get" action, so they must be written
@@ -560,13 +584,20 @@ namespace WelneZo
             AddRelatedItem(project.ArasItem, project.PCBCADDoc.ArasItem, "CAD Structure");
             AddRelatedItem(project.ArasItem, project.FabricationCADDoc.ArasItem, "CAD Structure");
 
+            bool firstStep = true;
             foreach (AssemblyCADDoc assm in project.AssemblyCADDocList)
             {
                 AssemblyPart part = assm.AssemblyPart;
                 AddRelatedItem(project.ArasItem, assm.ArasItem, "CAD Structure");
                 AddRelatedItem(part.ArasItem, assm.ArasItem, "Part CAD");
-                AddRelatedItem(part.SchematicPart.ArasItem, project.SchematicCADDoc.ArasItem, "Part CAD");
-                AddRelatedItem(part.BareBoardPart.ArasItem, project.FabricationCADDoc.ArasItem, "Part CAD");
+                // The schematic and bare-board parts are shared by every assembly, so they are
+                // linked to their documents once.
+                if (firstStep)
+                {
+                    firstStep = false;
+                    AddRelatedItem(part.SchematicPart.ArasItem, project.SchematicCADDoc.ArasItem, "Part CAD");
+                    AddRelatedItem(part.BareBoardPart.ArasItem, project.FabricationCADDoc.ArasItem, "Part CAD");
+                }
                 AddRelatedItem(part.ArasItem, assm.AssemblyPart.SchematicPart.ArasItem, "Part BOM");
                 AddRelatedItem(part.ArasItem, assm.AssemblyPart.BareBoardPart.ArasItem, "Part BOM");
             }
@@ -589,13 +620,13 @@ namespace WelneZo
                 AssemblyPart part = assm.AssemblyPart;
                 if (!isParent)
                 {
-                    // dom.InnerXml gives the item's whole document. For a newly built item this is
-                    // its Item element with relationships.
-                    partAMLs.AppendLine(part.BareBoardPart.ArasItem.dom.InnerXml);
-                    partAMLs.AppendLine(part.SchematicPart.ArasItem.dom.InnerXml);
+                    // As above, ParentNode.InnerXml gives the Item element itself with its
+                    // relationships, and not the document that holds it.
+                    partAMLs.AppendLine(part.BareBoardPart.ArasItem.node.ParentNode.InnerXml);
+                    partAMLs.AppendLine(part.SchematicPart.ArasItem.node.ParentNode.InnerXml);
                     isParent = true;
                 }
-                partAMLs.AppendLine(part.ArasItem.dom.InnerXml);
+                partAMLs.AppendLine(part.ArasItem.node.ParentNode.InnerXml);
             }
 
             string AML = "<AML>" + partAMLs.ToString() + "</AML>";

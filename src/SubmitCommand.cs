@@ -32,8 +32,8 @@ namespace WelneZo
                     Utils.ShowMessage(msg);
                     return false;
                 }
-                // The configuration name is the name of the first output folder's parent, so
-                // outPathes must hold at least one entry.
+                // The configuration name is the name of the first non-empty output folder's
+                // parent, so outPathes must hold at least one.
                 string configName = GetConfigName(outPathes);
                 if (!DataManager.IsRegistered(releaseDataProject))
                 {
@@ -78,10 +78,12 @@ namespace WelneZo
                     }
                 }
                 UploadFiles(project, configName);
-                // item is dereferenced here without the null check used above, so Do needs a
-                // non-null item.
-                project.ECAD_RelVaultItemId = item.GetHRID();
-                LinkVaultItem(project, configName, item.GetHRID());
+                // Without an item revision there is no vault item to store or link.
+                if (item != null)
+                {
+                    project.ECAD_RelVaultItemId = item.GetHRID();
+                    LinkVaultItem(project, configName, item.GetHRID());
+                }
                 project.FlushParams();
                 Utils.ShowMessage(Utils.GetString("SubmitCompleted"));
             }
@@ -696,11 +698,15 @@ namespace WelneZo
             // early.
             checkInFinished = false;
             checkin.CheckinAsync(CheckinOptions.Version);
-            // Waits at most 50 x 100 ms = 5 s for the completion flag, then returns whether or not
-            // check-in has finished.
+            // Waits at most 50 x 100 ms = 5 s for the completion flag; a check-in that has not
+            // completed without error by then stops the submit.
             for (int i = 0; (i < 50 && !checkInFinished); ++i)
             {
                 System.Threading.Thread.Sleep(100);
+            }
+            if (!checkInFinished)
+            {
+                throw new Exception("Can not check in item.");
             }
         }
 
@@ -737,6 +743,8 @@ namespace WelneZo
                 eventDescription += "Checkin operation was cancelled!";
             }
             log.AppendLine(DateTime.Now.ToShortTimeString() + eventDescription);
+            // A failed or cancelled check-in shows the log with this handler's description line.
+            if (!checkInFinished) MessageBox.Show(log.ToString());
         }
 
         private static void CheckinProgressChangedHandler(object sender, CheckinProgressChangedEventArgs e)
@@ -799,8 +807,9 @@ namespace WelneZo
         {
             char dirSep = System.IO.Path.DirectorySeparatorChar;
             // GetDirectoryName drops the last segment; for "C:\Proj\Release\Out" the result is
-            // "Release".
-            string dirName = System.IO.Path.GetDirectoryName(outFolders[0]);
+            // "Release". An empty first folder, which takes the outputs from the project, is
+            // passed over.
+            string dirName = System.IO.Path.GetDirectoryName(outFolders.First(f => !String.IsNullOrEmpty(f)));
             string[] splitOutFolder = dirName.Split(dirSep);
             dirName = splitOutFolder[splitOutFolder.Length - 1];
             string result = dirName;

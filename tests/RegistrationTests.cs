@@ -61,7 +61,7 @@ namespace WelneZo.Tests
                 Aras.IOM.Item prj = cads.Single(c => c.getProperty("item_number") == "PRJ-1");
                 Assert.Equal(6, Items(h, "CAD Structure").Count(r => r.getProperty("source_id") == prj.getID()));
                 Assert.Equal(6, Items(h, "Part BOM").Length);
-                Assert.Equal(9, Items(h, "Part CAD").Length);
+                Assert.Equal(5, Items(h, "Part CAD").Length);
 
                 ProjectCADDoc saved = DataManager.CreatePLMStructure(h.SavedProject());
                 Assert.Equal("PLM", saved.ECAD_RelDataBase);
@@ -87,6 +87,7 @@ namespace WelneZo.Tests
                 h.Dialogs.Answer<RegisterForm2>(form => form.DialogResult = DialogResult.OK);
                 h.Plugin.RunCommand("Register");
                 Assert.Equal(Utils.GetString("RegCompleted"), h.Dialogs.Messages.Last());
+                Assert.DoesNotContain(h.Dialogs.Messages, m => m.StartsWith(Utils.GetString("AsmsMissed").Replace("{0}", "")));
                 Assert.Equal(before, ConfigIds(h));
             }
         }
@@ -99,6 +100,11 @@ namespace WelneZo.Tests
                 Register(h);
                 Aras.IOM.Item pcb = Items(h, "CAD").Single(c => c.getProperty("item_number") == "PCB-1");
                 h.Query("<AML><Item type=\"CAD\" action=\"delete\" id=\"" + pcb.getID() + "\"/></AML>");
+                AssemblyPart full = DataManager.CreatePLMStructure(h.SavedProject()).AssemblyCADDocList[2].AssemblyPart;
+                foreach (string part in new[] { full.ECAD_RelItemConfigId, full.SchematicPart.ECAD_RelItemConfigId })
+                {
+                    h.Query("<AML><Item type=\"Part\" action=\"delete\" id=\"" + part + "\"/></AML>");
+                }
                 h.Dialogs.Messages.Clear();
                 string prompt = Utils.GetString("SomePartsOfModelAreMissing");
                 int prompts = 0;
@@ -115,7 +121,38 @@ namespace WelneZo.Tests
                 Assert.StartsWith("PCB-", newPcb.getProperty("item_number"));
                 Assert.NotEqual(pcb.getID(), newPcb.getID());
                 Assert.Contains(Items(h, "CAD Structure"), r => r.getProperty("related_id") == newPcb.getID());
-                Assert.Equal(newPcb.getProperty("config_id"), DataManager.CreatePLMStructure(h.SavedProject()).PCBCADDoc.ECAD_RelItemConfigId);
+                ProjectCADDoc saved = DataManager.CreatePLMStructure(h.SavedProject());
+                Assert.Equal(newPcb.getProperty("config_id"), saved.PCBCADDoc.ECAD_RelItemConfigId);
+                // Each assembly part, the new one too, has one BOM line to the new schematic part, which is linked once to its document.
+                string schematic = saved.AssemblyCADDocList[2].AssemblyPart.SchematicPart.ECAD_RelItemConfigId;
+                Assert.Equal(3, Items(h, "Part BOM").Count(r => r.getProperty("related_id") == schematic));
+                Assert.Single(Items(h, "Part CAD"), r => r.getProperty("source_id") == schematic);
+            }
+        }
+
+        [Fact]
+        public void AnErrorThatComesBackOnEveryAttemptIsShownOnceAndEndsTheRegistration()
+        {
+            using (Harness h = new Harness())
+            {
+                // A configuration named twice fails every attempt the same way.
+                System.IO.File.WriteAllText(h.ProjectFile, System.IO.File.ReadAllText(h.ProjectFile).Replace("<Configuration Name=\"Lite\"", "<Configuration Name=\"Full\""));
+                DXP.IHostPlugin plugin = (DXP.IHostPlugin)new PluginFactory().InvokePluginFactory(new DXP.HostClient(h.ProjectFile));
+                h.Login();
+                h.GrantLicence();
+                // Should it try again, a second message ends it through a cancelled login.
+                h.Dialogs.MessageAnswer = text =>
+                {
+                    if (h.Dialogs.Messages.Count == 2)
+                    {
+                        Harness.SetUtils("innovatorInstance", null);
+                        h.Dialogs.Answer<LoginForm>(form => form.DialogResult = DialogResult.Cancel);
+                    }
+                    return DialogResult.OK;
+                };
+                plugin.RunCommand("Register");
+                Assert.Single(h.Dialogs.Messages);
+                Assert.Empty(Items(h, "CAD"));
             }
         }
 

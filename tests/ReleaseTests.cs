@@ -22,7 +22,7 @@ namespace WelneZo.Tests
         }
 
         /// <summary>Names the baseline; the schematic is overwritten, the PCB gets a new generation.</summary>
-        private static bool Release(Harness h, string hrid)
+        private static bool Release(Harness h, string hrid, List<string> outFolders = null)
         {
             h.Dialogs.Answer<BaseLineForm>(form =>
             {
@@ -31,7 +31,7 @@ namespace WelneZo.Tests
                 Dialogs.Find<CheckBox>(form, "overwriteSchematicCheckBox").Checked = true;
                 form.DialogResult = DialogResult.OK;
             });
-            return h.Plugin.Release(h.Host.FocusedProject, new DXP.ItemRevision(hrid), OutFolders(h));
+            return h.Plugin.Release(h.Host.FocusedProject, hrid == null ? null : new DXP.ItemRevision(hrid), outFolders ?? OutFolders(h));
         }
 
         /// <summary>The checks a release makes before it submits, as SubmitCommand runs them.</summary>
@@ -43,6 +43,12 @@ namespace WelneZo.Tests
             DataManager.CheckBOMComponentsInPLM(project);
             DataManager.CheckBOMStructrue(project);
             return project;
+        }
+
+        private static string[] FileNames(Aras.IOM.Item cad)
+        {
+            Aras.IOM.Item files = cad.getItemsByXPath("//Item[@type='File']");
+            return Enumerable.Range(0, files.getItemCount()).Select(i => files.getItemByIndex(i).getProperty("filename")).OrderBy(n => n).ToArray();
         }
 
         private static Aras.IOM.Item Get(Harness h, string aml)
@@ -142,6 +148,61 @@ namespace WelneZo.Tests
                 h.Dialogs.Messages.Clear();
                 Assert.False(h.Plugin.Release(h.Host.FocusedProject, new DXP.ItemRevision("REL-1"), OutFolders(h)));
                 Assert.Equal(new[] { Utils.GetString("PLMVaultCantBeUpdated2") }, h.Dialogs.Messages);
+            }
+        }
+
+        [Fact]
+        public void AnEmptyFirstOutputFolderTakesTheFilesOfTheProjectsOutputJobAndGeneratedDocuments()
+        {
+            using (Harness h = new Harness())
+            {
+                RegistrationTests.Register(h);
+                string outputs = Path.Combine(h.Folder, "project", "out", "Full");
+                Directory.CreateDirectory(Path.Combine(outputs, "Fabrication"));
+                File.WriteAllText(Path.Combine(outputs, "Fabrication", "Gerber-Full.gbr"), "G04 top copper*");
+                File.WriteAllText(Path.Combine(outputs, "Fabrication", "Drill-Lite.txt"), "M48");
+                File.WriteAllText(Path.Combine(outputs, "Board1.pdf"), "%PDF");
+                Assert.True(Release(h, "REL-1", new List<string>() { "", Path.Combine(h.Folder, "out", "Full", "Gerber") }));
+                Assert.Equal(new[] { "Board1.pdf", "Gerber-Full.gbr", "itemREL-1.zip" }, FileNames(Cad(h, "Electronic/Logical")));
+            }
+        }
+
+        [Fact]
+        public void AReleaseHandedOverWithoutAnItemRevisionSubmitsAndLinksNoVaultItem()
+        {
+            using (Harness h = new Harness())
+            {
+                RegistrationTests.Register(h);
+                Assert.True(Release(h, null));
+                Assert.Equal("", DataManager.CreatePLMStructure(h.SavedProject()).ECAD_RelVaultItemId);
+                Assert.Equal("", Cad(h, "Electronic/Physical").getProperty("cad_pdm", ""));
+                Assert.Equal(new[] { "item.zip", "notes.txt", "top.gbr" }, FileNames(Cad(h, "Electronic/Logical")));
+            }
+        }
+
+        [Fact]
+        public void ACheckInThatFailsStopsTheReleaseAndShowsWhy()
+        {
+            using (Harness h = new Harness())
+            {
+                RegistrationTests.Register(h);
+                // The server cannot store files: its vault folder is taken by a file.
+                File.WriteAllText(Path.Combine(h.Folder, "vault"), "");
+                h.Dialogs.Messages.Clear();
+                Assert.False(Release(h, "REL-1"));
+                Assert.Contains("upload complete with error", h.Dialogs.Messages[0]);
+                Assert.Equal(new[] { "Can not check in item." }, h.Dialogs.Messages.Skip(1));
+            }
+        }
+
+        [Fact]
+        public void ACheckInThatFailsIsShownAndReportedToTheCaller()
+        {
+            using (Harness h = new Harness())
+            {
+                h.Login();
+                Assert.False(ConflictDetector.CheckIn("<AML><Item type=\"CAD\" action=\"edit\" id=\"NO-SUCH-ITEM\"><name>x</name></Item></AML>"));
+                Assert.Contains(h.Dialogs.Messages, m => m.Contains("Error message: No CAD item with id NO-SUCH-ITEM"));
             }
         }
 

@@ -77,10 +77,11 @@ namespace DXP
 
     public static class IClientHelper
     {
-        /// <summary>The stand-in host opens no server documents.</summary>
+        /// <summary>Opens an output job of the focused project; the stand-in opens no other documents.</summary>
         public static IServerDocument OpenDocument(IClient client, string kind, string path)
         {
-            return null;
+            EDP.IDocument document = EDP.IProjectHelper.DM_GetDocumentFromPath(client.DXPWorkSpace.FocusedProject, path);
+            return kind == "OUTPUTJOB" && document != null && document.DM_DocumentKind() == kind ? new EDP.OutputJob((EDP.Document)document) : null;
         }
     }
 

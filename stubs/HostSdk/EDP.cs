@@ -1,6 +1,6 @@
 // Stand-in for the CAD host's SDK, namespace EDP: the design project, read from a project file of this
 // stand-in's own XML format (see README): parameters, variants, configurations, documents and, inside the
-// schematic documents, components. Save writes the whole file back.
+// schematic documents, components; output jobs and generated documents. Save writes the whole file back.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -56,7 +56,6 @@ namespace EDP
         string DM_ProjectFullPath();
     }
 
-    // Output jobs are only declared: the stand-in project has none (DESIGN.md).
     public interface IWSM_OutputJobDocument
     {
         string GetState_VariantName();
@@ -87,12 +86,12 @@ namespace EDP
     {
         public static IOutputMedium GetState_OutputMedium(IWSM_OutputJobDocument doc, int index)
         {
-            throw new NotSupportedException("The host stand-in has no output jobs.");
+            return ((OutputJob)doc).Media[index];
         }
 
         public static IOutputer GetState_MediumOutputer(IWSM_OutputJobDocument doc, IOutputMedium medium, int index)
         {
-            throw new NotSupportedException("The host stand-in has no output jobs.");
+            return ((OutputMedium)medium).Outputers[index];
         }
     }
 
@@ -109,7 +108,7 @@ namespace EDP
 
         public static IDocument DM_GeneratedDocuments(IProject project, int index)
         {
-            throw new NotSupportedException("The host stand-in has no generated documents.");
+            return ((Project)project).GeneratedDocuments[index];
         }
     }
 
@@ -121,12 +120,14 @@ namespace EDP
         private readonly string fullPath;
         private readonly XmlDocument xml = new XmlDocument();
         internal readonly List<Document> Documents;
+        internal readonly List<Document> GeneratedDocuments;
 
         public Project(string projectFile)
         {
             fullPath = Path.GetFullPath(projectFile);
             xml.Load(fullPath);
             Documents = Elements("Document").Select(e => new Document(this, e)).ToList();
+            GeneratedDocuments = Elements("GeneratedDocument").Select(e => new Document(this, e)).ToList();
         }
 
         private List<XmlElement> Elements(string name)
@@ -156,7 +157,7 @@ namespace EDP
         public int DM_ProjectVariantCount() { return Elements("Variant").Count; }
         public IProjectVariant DM_ProjectVariants(int index) { return new Variant(Elements("Variant")[index]); }
         public int DM_LogicalDocumentCount() { return Documents.Count; }
-        public int DM_GeneratedDocumentCount() { return 0; }
+        public int DM_GeneratedDocumentCount() { return GeneratedDocuments.Count; }
         public string DM_ProjectFileName() { return Path.GetFileName(fullPath); }
         public string DM_ProjectFullPath() { return fullPath; }
     }
@@ -195,7 +196,7 @@ namespace EDP
         public Document(Project project, XmlElement element) { this.project = project; Element = element; }
         public string DM_DocumentKind() { return Element.GetAttribute("Kind"); }
         public string DM_FullPath() { return Path.GetFullPath(Path.Combine(project.Folder, Element.GetAttribute("Path"))); }
-        public string DM_GetItemRevisionGUID() { return ""; }
+        public string DM_GetItemRevisionGUID() { return Element.GetAttribute("ItemRevisionGUID"); }
 
         /// <summary>Loading a schematic document starts the schematic server and opens the sheet in it.</summary>
         public void DM_LoadDocument()
@@ -204,5 +205,69 @@ namespace EDP
             if (SCH.GlobalVars.SchServer == null) SCH.GlobalVars.SchServer = new SCH.SchServer();
             ((SCH.SchServer)SCH.GlobalVars.SchServer).Open(DM_FullPath(), Element);
         }
+    }
+
+    /// <summary>
+    /// An output job document: its variant and its output media, each with an output path and the
+    /// outputers that write into it. Paths are relative to the project file.
+    /// </summary>
+    internal class OutputJob : IWSM_OutputJobDocument, DXP.IServerDocument
+    {
+        private readonly XmlElement element;
+        internal readonly List<OutputMedium> Media;
+
+        public OutputJob(Document document)
+        {
+            element = document.Element;
+            string folder = Path.GetDirectoryName(document.DM_FullPath());
+            Media = element.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "OutputMedium").Select(e => new OutputMedium(e, folder)).ToList();
+        }
+
+        public string GetState_VariantName() { return element.GetAttribute("Variant"); }
+        public int GetState_OutputMediumCount() { return Media.Count; }
+        public int GetState_MediumOutputersCount(IOutputMedium medium) { return ((OutputMedium)medium).Outputers.Count; }
+    }
+
+    internal class OutputMedium : IOutputMedium
+    {
+        private readonly XmlElement element;
+        private readonly string folder;
+        internal readonly List<Outputer> Outputers;
+
+        public OutputMedium(XmlElement element, string folder)
+        {
+            this.element = element;
+            this.folder = folder;
+            Outputers = element.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "Outputer").Select(e => new Outputer(e, folder)).ToList();
+        }
+
+        public string GetState_OutputPath() { return Path.GetFullPath(Path.Combine(folder, element.GetAttribute("Path"))); }
+        public string GetState_TypeString() { return element.GetAttribute("Type"); }
+    }
+
+    /// <summary>
+    /// The stand-in generates nothing: an outputer's outputs are the files already in its medium's
+    /// output path.
+    /// </summary>
+    internal class Outputer : IOutputer
+    {
+        private readonly XmlElement element;
+        private readonly string folder;
+
+        public Outputer(XmlElement element, string folder)
+        {
+            this.element = element;
+            this.folder = folder;
+        }
+
+        public string DM_GetDocumentPath() { return Path.GetFullPath(Path.Combine(folder, element.GetAttribute("Document"))); }
+        public string DM_GetState_VariantName() { return element.GetAttribute("Variant"); }
+        public string DM_ViewName() { return element.GetAttribute("ViewName"); }
+        public string DM_LongDescriptorString() { return element.GetAttribute("Description"); }
+        public string DM_ShortDescriptorString() { return element.GetAttribute("ViewName"); }
+        public string DM_GetDocumentKind() { return element.GetAttribute("Kind"); }
+        public string DM_GeneratorName() { return element.GetAttribute("Generator"); }
+        public void DM_Generate_Report(ref string report, ref string report2) { }
+        public void DM_Generate_OutputFiles(ref string result) { }
     }
 }
