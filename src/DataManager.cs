@@ -387,7 +387,8 @@ namespace WelneZo
                         }
                         else
                         {
-                            Item plmBOM = rslt.getItemsByXPath(string.Format(@"//Item[source_id//Item//item_number='{0}' and related_id//Item//item_number={1} ]", asmPart.PLMItemNumber, XPathLiteral(part.ECAD_RelPartNumber)));
+                            string plmBOMXPath = string.Format(@"//Item[source_id//Item//item_number='{0}' and related_id//Item//item_number={1} ]", asmPart.PLMItemNumber, XPathLiteral(part.ECAD_RelPartNumber));
+                            Item plmBOM = rslt.getItemsByXPath(plmBOMXPath);
                             if (plmBOM.getItemCount() > 0)
                                 part.ConnectedToPLMAsm = true;
                             else
@@ -396,7 +397,7 @@ namespace WelneZo
                             // Only the BOM Instances under this part's BOM link in this assembly are
                             // checked. One instance whose checked properties all match is enough to
                             // set the flag.
-                            Item plmBOMInstances = rslt.getItemsByXPath(string.Format(@"//Item[source_id//Item//item_number='{0}' and related_id//Item//item_number={1} ]//Item[@type='BOM Instance']", asmPart.PLMItemNumber, XPathLiteral(part.ECAD_RelPartNumber)));
+                            Item plmBOMInstances = rslt.getItemsByXPath(plmBOMXPath + "//Item[@type='BOM Instance']");
                             // This stays true when there are no instances at all. Each instance
                             // first clears it, and it is set again only when that instance
                             // matches.
