@@ -191,11 +191,11 @@ namespace EDP
 
     internal class Document : IDocument
     {
-        private readonly Project project;
+        internal readonly Project Project;
         internal readonly XmlElement Element;
-        public Document(Project project, XmlElement element) { this.project = project; Element = element; }
+        public Document(Project project, XmlElement element) { Project = project; Element = element; }
         public string DM_DocumentKind() { return Element.GetAttribute("Kind"); }
-        public string DM_FullPath() { return Path.GetFullPath(Path.Combine(project.Folder, Element.GetAttribute("Path"))); }
+        public string DM_FullPath() { return Path.GetFullPath(Path.Combine(Project.Folder, Element.GetAttribute("Path"))); }
         public string DM_GetItemRevisionGUID() { return Element.GetAttribute("ItemRevisionGUID"); }
 
         /// <summary>Loading a schematic document starts the schematic server and opens the sheet in it.</summary>
@@ -219,8 +219,7 @@ namespace EDP
         public OutputJob(Document document)
         {
             element = document.Element;
-            string folder = Path.GetDirectoryName(document.DM_FullPath());
-            Media = element.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "OutputMedium").Select(e => new OutputMedium(e, folder)).ToList();
+            Media = element.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "OutputMedium").Select(e => new OutputMedium(e, document.Project.Folder)).ToList();
         }
 
         public string GetState_VariantName() { return element.GetAttribute("Variant"); }
