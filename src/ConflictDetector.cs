@@ -26,6 +26,9 @@ namespace WelneZo
             Item item = WelneZo.Utils.InnovatorInst.newItem();
             item.loadAML(aml);
             factory = new IomFactory();
+            // A check-in left running by an earlier call keeps raising events; its handlers come
+            // off so they no longer write into this call's log and finished flag.
+            if (checkin != null) RemoveHandlersOnCheckinEvents();
             checkin = factory.CreateCheckinManager(item);
             // Handlers go on before CheckinAsync starts, so no completion or progress event can
             // fire before they are attached.
@@ -91,6 +94,15 @@ namespace WelneZo
 
         }
 
+        private static void RemoveHandlersOnCheckinEvents()
+        {
+            checkin.CheckinCompleted -= new Aras.IOME.CheckinCompletedEventHandler(CheckinCompletedHandler);
+            checkin.CheckinProgressChanged -= new Aras.IOME.CheckinProgressChangedEventHandler(CheckinProgressChangedHandler);
+            checkin.UploadFileCompleted -= new Aras.IOME.UploadFileCompletedEventHandler(UploadFileCompletedHandler);
+            checkin.UploadFilesCompleted -= new Aras.IOME.UploadFilesCompletedEventHandler(UploadFilesCompletedHandler);
+            checkin.UploadFilesProgressChanged -= new Aras.IOME.UploadFilesProgressChangedHandler(UploadFilesProgressChangedHandler);
+        }
+
         /// <remarks>
         /// CheckIn complete
         /// </remarks>
@@ -109,9 +121,6 @@ namespace WelneZo
                 {
                     details += "Result item: " + e.Result.ToString() + "\t\n";
                     checkInFinished = true;
-                    // The log is shown before this handler's own details line is appended, so that
-                    // line never appears in the box.
-                    MessageBox.Show(log.ToString());
                 }
             }
             else
@@ -120,8 +129,8 @@ namespace WelneZo
             }
             // Timestamps use the short time format, so entries within the same minute read alike.
             log.AppendLine(DateTime.Now.ToShortTimeString() + details);
-            // A failed or cancelled check-in shows the log with this handler's details line.
-            if (!checkInFinished) MessageBox.Show(log.ToString());
+            // The log is shown with this handler's details line.
+            MessageBox.Show(log.ToString());
 
         }
         private static void CheckinProgressChangedHandler(object sender, Aras.IOME.CheckinProgressChangedEventArgs e)

@@ -107,6 +107,7 @@ namespace WelneZo
                 DataManager.GetConfigsAndVariants(altiumProject);
                 RegisterForm2 form = new RegisterForm2(plmProject);
                 DialogResult dr = form.ShowDialog();
+                form.Dispose();
                 if (dr == DialogResult.Cancel)
                 {
                     throw new CancelException();
@@ -137,6 +138,7 @@ namespace WelneZo
                 DataManager.GetConfigsAndVariants(altiumProject);
                 RegisterForm2 form = new RegisterForm2(plmProject);
                 DialogResult formResult = form.ShowDialog();
+                form.Dispose();
                 if (formResult == DialogResult.Cancel)
                 {
                     throw new CancelException();
@@ -428,6 +430,7 @@ namespace WelneZo
                     {
                         misnamedItems.Add("Item " + part.SchematicPart.PLMItemNumber + ", Project " + part.SchematicPart.PLMDesign);
                     }
+                    isParent = false;
                 }
             }
             if (misnamedItems.Count > 0)
@@ -998,7 +1001,7 @@ namespace WelneZo
                 }
             }
             string itemNumber = assotiatedItem.PLMItemNumber;
-            if (!string.IsNullOrEmpty(itemId))
+            if (!string.IsNullOrEmpty(itemNumber))
             {
                 result = item.getItemsByXPath("//Item[item_number='" + itemNumber + "']");
                 if (result.getItemCount() > 0)

@@ -349,9 +349,17 @@ namespace WelneZo
                     }
                 }
             }
+            if (instanceIds.Count == 0)
+            {
+                return;
+            }
             string instanceIdsAMLQueryList = Utils.Join(instanceIds, ",", "'", "'");
             string queryAML = string.Format(queryAMLTmpl, instanceIdsAMLQueryList);
             Item result = Utils.InnovatorInst.applyAML(queryAML);
+            if (Utils.IsErrorItem(result, false))
+            {
+                throw new Exception(Utils.GetString("SubmitError"));
+            }
             foreach (AssemblyCADDoc assemblyCADDoc in project.AssemblyCADDocList)
             {
                 foreach (List<ComponentPart> componentList in assemblyCADDoc.AssemblyPart.ComponentPartDic.Values)
@@ -686,6 +694,9 @@ namespace WelneZo
         private static void CheckIn(Item item)
         {
             factory = new IomFactory();
+            // A check-in left running by an earlier call keeps raising events; its handlers come
+            // off so they no longer write into this call's log and finished flag.
+            if (checkin != null) RemoveHandlersOnCheckinEvents();
             checkin = factory.CreateCheckinManager(item);
             AddHandlersOnCheckinEvents();
             ConflictDetectionRuleFactory conflictFactory = checkin.GetConflictDetectionRuleFactory();
@@ -719,6 +730,15 @@ namespace WelneZo
             checkin.UploadFilesProgressChanged += new UploadFilesProgressChangedHandler(UploadFilesProgressChangedHandler);
         }
 
+        private static void RemoveHandlersOnCheckinEvents()
+        {
+            checkin.CheckinCompleted -= new CheckinCompletedEventHandler(CheckinCompletedHandler);
+            checkin.CheckinProgressChanged -= new CheckinProgressChangedEventHandler(CheckinProgressChangedHandler);
+            checkin.UploadFileCompleted -= new UploadFileCompletedEventHandler(UploadFileCompletedHandler);
+            checkin.UploadFilesCompleted -= new UploadFilesCompletedEventHandler(UploadFilesCompletedHandler);
+            checkin.UploadFilesProgressChanged -= new UploadFilesProgressChangedHandler(UploadFilesProgressChangedHandler);
+        }
+
         private static void CheckinCompletedHandler(object sender, CheckinCompletedEventArgs e)
         {
             log.AppendLine("CheckinCompletedHandler");
@@ -735,7 +755,6 @@ namespace WelneZo
                     eventDescription += "Result item: " + e.Result.ToString() + "\t\n";
                     // Only a successful, uncancelled check-in sets the flag the wait loop polls.
                     checkInFinished = true;
-                    MessageBox.Show(log.ToString());
                 }
             }
             else
@@ -743,8 +762,8 @@ namespace WelneZo
                 eventDescription += "Checkin operation was cancelled!";
             }
             log.AppendLine(DateTime.Now.ToShortTimeString() + eventDescription);
-            // A failed or cancelled check-in shows the log with this handler's description line.
-            if (!checkInFinished) MessageBox.Show(log.ToString());
+            // The log is shown with this handler's description line.
+            MessageBox.Show(log.ToString());
         }
 
         private static void CheckinProgressChangedHandler(object sender, CheckinProgressChangedEventArgs e)
