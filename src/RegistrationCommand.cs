@@ -308,13 +308,7 @@ namespace WelneZo
                     pVariants.Add(asm);
                 }
             }
-            foreach (string variant in DataManager.GetVariants(project.AltProject))
-            {
-                if (pVariants.Contains(variant))
-                {
-                    pVariants.Remove(variant);
-                }
-            }
+            pVariants.ExceptWith(DataManager.GetVariants(project.AltProject));
 
             if (pVariants.Count > 0)
             {
