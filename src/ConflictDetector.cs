@@ -51,7 +51,7 @@ namespace WelneZo
             log.Clear();
             // The wait below is bounded at 50 rounds of 10 ms, about half a second; a check-in
             // that takes longer is left running and this method returns false.
-            checkin.CheckinAsync(4);
+            checkin.CheckinAsync(Aras.IOME.CheckinOptions.Version);
             for (int i = 0; i < 50; i++)
             {
                 if (checkInFinished) break;
@@ -69,7 +69,6 @@ namespace WelneZo
         private static void ProcessConflictDetectionResults(ArrayList results)
         {
             string details = "";
-            details = "";
             foreach (Aras.IOME.ConflictDetection.ConflictDetectionResult result in results)
             {
                 details += result.RuleName + "\t\n";

@@ -78,11 +78,6 @@ namespace Aras.IOME
             return results;
         }
 
-        public void CheckinAsync(int options)
-        {
-            CheckinAsync((CheckinOptions)options);
-        }
-
         /// <summary>Runs to its end before it returns; the events are raised on the calling thread.</summary>
         public void CheckinAsync(CheckinOptions options)
         {
