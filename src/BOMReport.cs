@@ -198,24 +198,24 @@ namespace WelneZo
 
                     //Get Details
                     
-                    Aras.IOM.Item myItems = bomInstanceItems.getItemsByXPath("//Item[@id='" + compPart.PLM_BOMInstanceItem.PLMItemId + "']");
+                    Aras.IOM.Item matchingInstances = bomInstanceItems.getItemsByXPath("//Item[@id='" + compPart.PLM_BOMInstanceItem.PLMItemId + "']");
                     // If the server returned no item with this id, the locally held BOM Instance
                     // item is used instead. Its properties are still compared.
-                    Aras.IOM.Item myItem = null;
+                    Aras.IOM.Item bomInstanceItem = null;
 
-                    if (myItems.getItemCount() < 1)
+                    if (matchingInstances.getItemCount() < 1)
                     {
-                        myItem = compPart.PLM_BOMInstanceItem.ArasItem;
+                        bomInstanceItem = compPart.PLM_BOMInstanceItem.ArasItem;
                     }
                     else
                     {
-                        myItem = myItems.getItemByIndex(0);
+                        bomInstanceItem = matchingInstances.getItemByIndex(0);
                     }
 
 
                     // The instance values come from the BOM Instance item, and the metadata values
                     // come from the component's own part item.
-                    GenerateBOMReportDetails(bomRow, compPart, myItem, compPart.ArasItem);
+                    GenerateBOMReportDetails(bomRow, compPart, bomInstanceItem, compPart.ArasItem);
 
                     bomReport.BOMRows.Add(bomRow);
                 } // For each compPart in compPartList loop

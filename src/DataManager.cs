@@ -966,8 +966,8 @@ namespace WelneZo
         /// </summary>
         public static void LockCADPartItems(ProjectCADDoc project)
         {
-            List<string> AMLbareBoardLockItems = new List<string>();
-            List<string> AMLbareBoardUnLockItems = new List<string>();
+            List<string> AMLlockPart = new List<string>();
+            List<string> AMLunlockPart = new List<string>();
 
             List<string> AMLlockCad = new List<string>();
             List<string> AMLunlockCad = new List<string>();
@@ -1007,10 +1007,10 @@ namespace WelneZo
                 
                 AssemblyPart asmPart = asmCAD.AssemblyPart;
                 if (asmPart.PLMWillLocked && !asmPart.PLMIsLocked)
-                    AMLbareBoardLockItems.Add(asmPart.PLMItemId);
+                    AMLlockPart.Add(asmPart.PLMItemId);
 
                 if (!asmPart.PLMWillLocked && asmPart.PLMIsLocked)
-                    AMLbareBoardUnLockItems.Add(asmPart.PLMItemId);
+                    AMLunlockPart.Add(asmPart.PLMItemId);
     
                 // The bare-board and schematic parts are shared by every assembly, so they are
                 // checked only on the first pass. This keeps them from being locked more than
@@ -1019,16 +1019,16 @@ namespace WelneZo
                 {
                     first =false;
                     if (asmPart.BareBoardPart.PLMWillLocked && !asmPart.BareBoardPart.PLMIsLocked)
-                        AMLbareBoardLockItems.Add(asmPart.BareBoardPart.PLMItemId);
+                        AMLlockPart.Add(asmPart.BareBoardPart.PLMItemId);
                     
                     if (!asmPart.BareBoardPart.PLMWillLocked && asmPart.BareBoardPart.PLMIsLocked)
-                        AMLbareBoardUnLockItems.Add(asmPart.BareBoardPart.PLMItemId);
+                        AMLunlockPart.Add(asmPart.BareBoardPart.PLMItemId);
 
                     if (asmPart.SchematicPart.PLMWillLocked && !asmPart.SchematicPart.PLMIsLocked)
-                        AMLbareBoardLockItems.Add(asmPart.SchematicPart.PLMItemId);
+                        AMLlockPart.Add(asmPart.SchematicPart.PLMItemId);
 
                     if (!asmPart.SchematicPart.PLMWillLocked && asmPart.SchematicPart.PLMIsLocked)
-                        AMLbareBoardUnLockItems.Add(asmPart.SchematicPart.PLMItemId);
+                        AMLunlockPart.Add(asmPart.SchematicPart.PLMItemId);
  
                 }
 
@@ -1036,11 +1036,11 @@ namespace WelneZo
 
             // With no changes, this sends an empty AML root.
             string aml = "<AML>";
-            if (AMLbareBoardLockItems.Count > 0)
-                aml += AMLbareBoardLockItems.Join("", @"<Item action=""lock"" type=""Part"" id=""", @"""></Item>");
+            if (AMLlockPart.Count > 0)
+                aml += AMLlockPart.Join("", @"<Item action=""lock"" type=""Part"" id=""", @"""></Item>");
 
-            if (AMLbareBoardUnLockItems.Count > 0)
-                aml += AMLbareBoardUnLockItems.Join("", @"<Item action=""unlock"" type=""Part"" id=""", @"""></Item>");
+            if (AMLunlockPart.Count > 0)
+                aml += AMLunlockPart.Join("", @"<Item action=""unlock"" type=""Part"" id=""", @"""></Item>");
 
             if (AMLlockCad.Count > 0)
                 aml += AMLlockCad.Join("", @"<Item action=""lock"" type=""CAD"" id=""", @"""></Item>");

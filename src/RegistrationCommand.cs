@@ -196,8 +196,8 @@ namespace WelneZo
         {
             // An empty stored config id means no links exist yet, so fresh "add" items are built
             // in memory. Otherwise the linked records are fetched from the server.
-            string brokenStructures = project.ECAD_RelItemConfigId;
-            if (string.IsNullOrEmpty(brokenStructures))
+            string configId = project.ECAD_RelItemConfigId;
+            if (string.IsNullOrEmpty(configId))
             {
                 PrepareNewArasItems(project);
             }
@@ -265,13 +265,13 @@ namespace WelneZo
                 //Get parameter by index from loop:
                 IParameter parameter = project.AltProject.DM_Parameters(i);
                 string paramVal = parameter.DM_Value();
-                string containerType = Utils.GetSubParam(paramVal, "configuration");
+                string configName = Utils.GetSubParam(paramVal, "configuration");
                 // Configuration names are gathered from the parameters without duplicates. Those
                 // also present in the Altium configurations are removed below, and only names
                 // unknown to the project are reported.
-                if (containerType != "" && !pConfigs.Contains(containerType))
+                if (configName != "" && !pConfigs.Contains(configName))
                 {
-                    pConfigs.Add(containerType);
+                    pConfigs.Add(configName);
                 }
             }
             foreach (string conf in configs.Keys)
@@ -302,10 +302,10 @@ namespace WelneZo
                 //Get parameter by index from loop:
                 IParameter parameter = project.AltProject.DM_Parameters(i);
                 string paramVal = parameter.DM_Value();
-                string asm = Utils.GetSubParam(paramVal, "variant");
-                if (asm != "" && !pVariants.Contains(asm))
+                string variant = Utils.GetSubParam(paramVal, "variant");
+                if (variant != "" && !pVariants.Contains(variant))
                 {
-                    pVariants.Add(asm);
+                    pVariants.Add(variant);
                 }
             }
             pVariants.ExceptWith(DataManager.GetVariants(project.AltProject));
@@ -437,8 +437,8 @@ namespace WelneZo
 
         private static bool ProjectNotRegistered(ProjectCADDoc project)
         {
-            string brokenStructures = project.ECAD_RelItemConfigId;
-            if (project.PLMIsNew && String.IsNullOrEmpty(brokenStructures))
+            string configId = project.ECAD_RelItemConfigId;
+            if (project.PLMIsNew && String.IsNullOrEmpty(configId))
             {
                 return true;
             }
@@ -447,9 +447,9 @@ namespace WelneZo
 
         private static bool CheckForMissingParts(ProjectCADDoc project)
         {
-            string brokenStructures = project.ECAD_RelItemConfigId;
+            string configId = project.ECAD_RelItemConfigId;
             // With no stored config id, nothing is linked yet, so nothing can be missing.
-            if (brokenStructures == "") return true;
+            if (configId == "") return true;
             if (project.PLMIsNew) return false;
             if (project.SchematicCADDoc.PLMIsNew) return false;
             if (project.PCBCADDoc.PLMIsNew) return false;

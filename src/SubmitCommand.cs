@@ -122,7 +122,7 @@ namespace WelneZo
         private static void StateRespond(ProjectCADDoc project)
         {
             StringBuilder lockedParts = new StringBuilder();
-            StringBuilder lockedParts2 = new StringBuilder();
+            StringBuilder differingParts = new StringBuilder();
             foreach (AssemblyCADDoc assemblyCADDoc in project.AssemblyCADDocList)
             {
                 AssemblyPart assemblyPart = assemblyCADDoc.AssemblyPart;
@@ -136,7 +136,7 @@ namespace WelneZo
                         }
                         if (!componentPart.HasSamePLMProperties && componentPart.ExistInPLM)
                         {
-                            lockedParts2.AppendLine("- " + componentPart.PLMName);
+                            differingParts.AppendLine("- " + componentPart.PLMName);
                         }
                     }
                 }
@@ -148,7 +148,7 @@ namespace WelneZo
                 string msg = Utils.GetString("PLMVaultCantBeUpdated");
                 throw new Exception(String.Format(msg + "\n {0}", lockedParts.ToString()));
             }
-            if (lockedParts2.Length > 0)
+            if (differingParts.Length > 0)
             {
                 string msg2 = Utils.GetString("PLMVaultCantBeUpdated2");
 				throw new Exception(msg2);
@@ -513,13 +513,13 @@ namespace WelneZo
                                         resultPathes[0] = outPath;
                                     }
                                     if (resultPathes != null) {
-                                        foreach (string rq in resultPathes)
+                                        foreach (string resultPath in resultPathes)
                                         {
                                             GeneratedFile genFile = new GeneratedFile();
                                             genFile.VariantName = outerVariant;
                                             genFile.OutputDescription = outerShortName;
                                             genFile.OutputName = outerOutputName;
-                                            genFile.FilePath = rq;
+                                            genFile.FilePath = resultPath;
                                             result.Add(genFile);
                                         }
                                     }
@@ -908,13 +908,13 @@ namespace WelneZo
             queryAMLTmpl = "<Item action=\"delete\" type=\"CADFiles\" id=\"{0}\"></Item>";
             for (int i = 0; i < cadFiles.getItemCount(); i++)
             {
-                Item i1 = cadFiles.getItemByIndex(i);
+                Item cadFile = cadFiles.getItemByIndex(i);
                 // Only files tagged with a configuration are deleted; files without cad_pdm stay
                 // attached.
-                string pdm = i1.getProperty("cad_pdm","");
+                string pdm = cadFile.getProperty("cad_pdm","");
                 if (!string.IsNullOrEmpty(pdm))
                 {
-                    stb.AppendFormat(queryAMLTmpl, i1.getID());
+                    stb.AppendFormat(queryAMLTmpl, cadFile.getID());
                 }
             }
             stb.Append("</AML>");

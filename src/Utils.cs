@@ -91,8 +91,8 @@ namespace WelneZo
             {
 
                 // The password field always starts empty on each attempt.
-                string passwordHash = "";
-                LoginForm loginForm = new LoginForm(url, database, GetBases(url), userName, passwordHash);
+                string password = "";
+                LoginForm loginForm = new LoginForm(url, database, GetBases(url), userName, password);
                 DialogResult loginResult = loginForm.ShowDialog();
                 if (loginResult == DialogResult.Cancel)
                 {
@@ -109,7 +109,7 @@ namespace WelneZo
 
                 database = loginForm.DB;
                 userName = loginForm.UserName;
-                passwordHash = loginForm.Password;
+                password = loginForm.Password;
 
                 using (new WaitingCursor())
                 {
@@ -119,7 +119,7 @@ namespace WelneZo
                         loginResultItem = null;
 
                         IServerConnection serverConnection = null;
-                        serverConnection = IomFactory.CreateHttpServerConnection(url, database, userName, passwordHash);
+                        serverConnection = IomFactory.CreateHttpServerConnection(url, database, userName, password);
                         loginResultItem = (serverConnection as HttpServerConnection).Login();
                         // On a server error this throws with the error text; the general catch
                         // below shows the authentication message and the loop asks again.
@@ -128,7 +128,7 @@ namespace WelneZo
                         // This must be set before the setup check. IsArasInnovatorSetedUp reads
                         // InnovatorInst, which would otherwise start another login.
                         innovatorInstance = new Innovator(serverConnection);
-                        innovatorUserPasswordHash = Aras.IOM.Innovator.ScalcMD5(passwordHash);
+                        innovatorUserPasswordHash = Aras.IOM.Innovator.ScalcMD5(password);
                         currentDataBaseName = serverConnection.GetDatabaseName();
                         currentUserName = userName;
                         currentServerUrl = url;

@@ -413,8 +413,8 @@ namespace WelneZo.PLM_Structure
             get
             {
                 string val = ECAD_GetParam(paramName, type);
-                string docTypeName = Utils.GetSubParam(val, "id");
-                return docTypeName;
+                string id = Utils.GetSubParam(val, "id");
+                return id;
             }
             set
             {
