@@ -76,7 +76,6 @@ namespace WelneZo
         public static void UpdateStatuses(ProjectCADDoc project)
         {
             string configId = project.ECAD_RelItemConfigId;
-            var sb = new StringBuilder();
             if (string.IsNullOrEmpty(configId))
             {
                 string msg = Utils.GetString("NotRegisteredProject");
@@ -212,9 +211,6 @@ namespace WelneZo
 
             foreach (AssemblyCADDoc asmDoc in project.AssemblyCADDocList)
             {
-                // This second pass adds the assembly numbers to the list again. The list is not
-                // read after the query has been built.
-                asmPartNumbers.Add(asmDoc.AssemblyPart.PLMItemNumber);
                 foreach (List<ComponentPart> parts in asmDoc.AssemblyPart.ComponentPartDic.Values)
                 {
                     foreach (var part in parts)

@@ -1021,7 +1021,6 @@ namespace WelneZo
             project.PCBCADDoc.ECAD_RelConfig = "";
             project.FabricationCADDoc.ECAD_RelItemConfigId = "";
             project.FabricationCADDoc.ECAD_RelConfig = "";
-            int counter = 0;
             foreach (AssemblyCADDoc assemblyItem in project.AssemblyCADDocList)
             {
                 assemblyItem.ECAD_RelItemConfigId = "";
@@ -1030,7 +1029,6 @@ namespace WelneZo
                 part.ECAD_RelItemConfigId = "";
                 part.BareBoardPart.ECAD_RelItemConfigId = "";
                 part.SchematicPart.ECAD_RelItemConfigId = "";
-                counter = counter + 1;
             }
             // The cleared values must be flushed before saving, or the saved project would keep
             // the old links.
@@ -1063,7 +1061,6 @@ namespace WelneZo
 
             project.FabricationCADDoc.ECAD_RelItemConfigId = project.FabricationCADDoc.PLMConfigId;
             project.FabricationCADDoc.ECAD_RelType = project.FabricationCADDoc.PLMClassification;
-            int counter = 0;
             foreach (AssemblyCADDoc assemblyItem in project.AssemblyCADDocList)
             {
                 assemblyItem.ECAD_RelItemConfigId = assemblyItem.PLMConfigId;
@@ -1074,7 +1071,6 @@ namespace WelneZo
                 // The bare-board and schematic parts get their config id stored, but no type.
                 part.BareBoardPart.ECAD_RelItemConfigId = part.BareBoardPart.PLMConfigId;
                 part.SchematicPart.ECAD_RelItemConfigId = part.SchematicPart.PLMConfigId;
-                counter = counter + 1;
             }
         }
     }

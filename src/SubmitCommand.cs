@@ -442,8 +442,6 @@ namespace WelneZo
         private static List<GeneratedFile> GetGeneratedFilesFromProject(ProjectCADDoc project)
         {
             List<GeneratedFile> result = new List<GeneratedFile>();
-            StringBuilder edaFileList = new StringBuilder();
-            
             //Iterate genarated documents
             for (int i = 0; i < project.AltProject.DM_GeneratedDocumentCount(); i++)
             {
@@ -460,7 +458,6 @@ namespace WelneZo
                 genFile.OutputName = "";
                 result.Add(genFile);
             }
-            edaFileList = new StringBuilder();
             for (int i = 0; i < project.AltProject.DM_LogicalDocumentCount(); i++)
             {
                 EDP.IDocument projectDoc = EDP.IProjectHelper.DM_LogicalDocuments(project.AltProject, i);
@@ -489,7 +486,6 @@ namespace WelneZo
                                     string outerLongName = outputer.DM_LongDescriptorString();
                                     string outerShortName = outputer.DM_ShortDescriptorString();
                                     string outerOutputName = outputer.DM_GetDocumentKind();
-                                    string outerPath2 = outputer.DM_GetDocumentPath();
                                     string outerGeneratorName = outputer.DM_GeneratorName();
                                     string report = "";
                                     string report2 = "";
@@ -830,9 +826,7 @@ namespace WelneZo
             // passed over.
             string dirName = System.IO.Path.GetDirectoryName(outFolders.First(f => !String.IsNullOrEmpty(f)));
             string[] splitOutFolder = dirName.Split(dirSep);
-            dirName = splitOutFolder[splitOutFolder.Length - 1];
-            string result = dirName;
-            return result;
+            return splitOutFolder[splitOutFolder.Length - 1];
         }
 
         private static void CreateNewGeneration(PLMItem plmItem)

@@ -116,10 +116,7 @@ namespace WelneZo
                     Item loginResultItem = null;
                     try
                     {
-                        loginResultItem = null;
-
-                        IServerConnection serverConnection = null;
-                        serverConnection = IomFactory.CreateHttpServerConnection(url, database, userName, password);
+                        IServerConnection serverConnection = IomFactory.CreateHttpServerConnection(url, database, userName, password);
                         loginResultItem = (serverConnection as HttpServerConnection).Login();
                         // On a server error this throws with the error text; the general catch
                         // below shows the authentication message and the loop asks again.

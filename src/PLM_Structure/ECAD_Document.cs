@@ -102,9 +102,9 @@ namespace WelneZo.PLM_Structure
 
             // The project save is sent as a command even when nothing changed, because every
             // cached value is written back each time.
-            string tempAr = "";
-            DXP.Utils.SetParamterValue(ref tempAr, "ObjectKind", "Project");
-            DXP.Utils.MessageRouterSendCommandToModule("WorkspaceManager:SaveObject", ref tempAr, null);
+            string parameters = "";
+            DXP.Utils.SetParamterValue(ref parameters, "ObjectKind", "Project");
+            DXP.Utils.MessageRouterSendCommandToModule("WorkspaceManager:SaveObject", ref parameters, null);
         }
 
         /// <summary>
@@ -374,8 +374,7 @@ namespace WelneZo.PLM_Structure
             }
             set
             {
-                string dbName = value;
-                ECAD_UpdateParam("PLM_database", dbName);
+                ECAD_UpdateParam("PLM_database", value);
             }
         }
 
