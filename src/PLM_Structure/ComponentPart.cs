@@ -327,7 +327,7 @@ namespace WelneZo.PLM_Structure
             TObjectSet objSet = new TObjectSet();
             objSet.Add(TObjectId.eImplementation);
             ISch_Iterator schIter = ISch_BasicContainerHelper.SchIterator_Create(argSchComponent);
-            schIter.SetState_IterationDepth(0);
+            schIter.SetState_IterationDepth(TIterationDepth.eIterateFirstLevel);
             ISch_IteratorHelper.AddFilter_ObjectSet(schIter, objSet);
             ISch_BasicContainer impl = ISch_IteratorHelper.FirstSchObject(schIter);
             while (impl != null)

@@ -45,7 +45,7 @@ namespace SCH
 
     public interface ISch_Iterator
     {
-        void SetState_IterationDepth(int depth);
+        void SetState_IterationDepth(TIterationDepth depth);
     }
 
     public static class GlobalVars
@@ -151,7 +151,7 @@ namespace SCH
         public SchObject Container;
         public TObjectSet Filter;
         public IEnumerator<object> Position;
-        public void SetState_IterationDepth(int depth) { }
+        public void SetState_IterationDepth(TIterationDepth depth) { }
     }
 
     public static class ISch_BasicContainerHelper
