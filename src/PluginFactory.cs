@@ -11,9 +11,9 @@ namespace WelneZo
     /// </summary>
     public class PluginFactory : IPluginFactory
     {
-        public object InvokePluginFactory(IClient a)
+        public object InvokePluginFactory(IClient client)
         {
-            GlobalVars.Client = a;
+            GlobalVars.Client = client;
             return new Plugin();
         }
     }

@@ -570,7 +570,7 @@ namespace WelneZo
 
         private static Configuration config;
 
-        #region !!!
+        #region Helpers
 
         public static string GetTemporaryFolder()
         {

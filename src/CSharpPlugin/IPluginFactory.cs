@@ -7,7 +7,7 @@ namespace CSharpPlugin
         /// <summary>
         /// Receives the host IClient and returns the plug-in object, typed only as object.
         /// </summary>
-        object InvokePluginFactory(IClient a);
+        object InvokePluginFactory(IClient client);
     }
 
 }
